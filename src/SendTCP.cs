@@ -80,8 +80,10 @@ namespace CardTerm
                 OnMessageCallback?.Invoke(new Odgovor { Message = "Neuspela konekcija", ErrNumber = "98" });
                 return;
             }
-            await _stream.WriteAsync(message, 0, message.Length);
+            // Logged before the write: the reply is logged from the listener thread, and a later
+            // append from here would write over its line.
             if (Log) File.AppendAllText(LogFile, $"{DateTime.Now:O} > TX: {System.Text.Encoding.ASCII.GetString(message, 0, message.Length)}\n");
+            await _stream.WriteAsync(message, 0, message.Length);
 
         }
         public void CancelTransaction(byte[] request)

@@ -85,8 +85,8 @@ namespace CardTerm
                 // with the new reply.
                 serialPort.DiscardInBuffer();
                 serialPort.DiscardOutBuffer();
-                serialPort.Write(request, 0, request.Length);
                 if (Log) File.AppendAllText(LogFile, $"{DateTime.Now:O} > TX: {System.Text.Encoding.ASCII.GetString(request, 0, request.Length)}\n");
+                serialPort.Write(request, 0, request.Length);
             }
             catch (Exception ex)
             {
@@ -208,8 +208,8 @@ namespace CardTerm
             // Does nothing before Send2Pos has created the port.
             if (serialPort != null)
             {
-                serialPort.Write(request, 0, request.Length);
                 if (Log) File.AppendAllText(LogFile, $"{DateTime.Now:O} > TX: {System.Text.Encoding.ASCII.GetString(request, 0, request.Length)}\n");
+                serialPort.Write(request, 0, request.Length);
             }
         }
 
