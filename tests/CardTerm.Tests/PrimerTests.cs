@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace CardTerm.Tests
@@ -10,10 +8,7 @@ namespace CardTerm.Tests
         [Fact]
         public void Primer_ProdajaPrekoTerminalaNaTcp()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = TransportTests.SlobodanPort();
             using var terminal = Process.Start(new ProcessStartInfo("dotnet", $"Terminal.dll {port} 100") { RedirectStandardOutput = true });
             try
             {

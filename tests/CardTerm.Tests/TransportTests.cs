@@ -18,6 +18,18 @@ namespace CardTerm.Tests
             return odg;
         }
 
+        /// <summary>
+        /// A port on 127.0.0.1 that nothing listens on.
+        /// </summary>
+        public static int SlobodanPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         static byte[] Procitaj(Stream s, int n)
         {
             var b = new byte[n];
@@ -25,9 +37,10 @@ namespace CardTerm.Tests
             return b;
         }
 
-        static byte[] Okvir(string telo, byte lrc)
+        static byte[] Okvir(string telo)
         {
-            return [2, .. Encoding.ASCII.GetBytes(telo + (char)3), lrc];
+            var bajtovi = Encoding.ASCII.GetBytes(telo + (char)3);
+            return [2, .. bajtovi, Ingenico.IzracunajLRC(bajtovi)];
         }
 
         [Theory]
@@ -65,17 +78,17 @@ namespace CardTerm.Tests
                 peer.Write([0x06]);
                 Assert.Equal("01", Sledeca().ErrNumber);
 
-                byte[] dobar = Okvir("20010000Ubacite karticu", 0);
-                dobar[^1] = Ingenico.IzracunajLRC(dobar[1..^1]);
-                peer.Write(dobar);
+                peer.Write(Okvir("20010000Ubacite karticu"));
                 var odg = Sledeca();
                 Assert.Equal(("00", "20010000Ubacite karticu"), (odg.ErrNumber, odg.Message));
                 Assert.Equal(new byte[] { 0x06 }, Procitaj(peer, 1));
 
                 // Each bad LRC is NAKed; "98" comes from the third on.
+                var los = Okvir("20010000");
+                los[^1] ^= 0xFF;
                 for (int i = 0; i < 3; i++)
                 {
-                    peer.Write(Okvir("20010000", 0x55));
+                    peer.Write(los);
                     Assert.Equal(new byte[] { 0x15 }, Procitaj(peer, 1));
                 }
                 Assert.Equal("98", Sledeca().ErrNumber);
@@ -108,10 +121,7 @@ namespace CardTerm.Tests
         [Fact]
         public void Transport_OdbijenaVezaINepostojeciPortDaju99()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = SlobodanPort();
             var tcp = new SendTCP();
             tcp.OnMessageCallback += poruke.Add;
             tcp.Send2Pos(new byte[] { 1 }, "127.0.0.1", port, 0, "", "");
