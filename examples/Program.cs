@@ -38,7 +38,7 @@ namespace CardTerm.Example
                 crid1 = args.Length > i + 2 ? args[i + 2] : "";
                 log = args.Length > i + 3 ? args[i + 3] : "";
             }
-            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ArgumentNullException)
+            catch (Exception ex) when (ex is FormatException || ex is IndexOutOfRangeException)
             {
                 Console.Error.WriteLine(Upotreba);
                 return 2;
