@@ -11,9 +11,8 @@ namespace CardTerm
     public class Mellon
     {
         /// <summary>
-        /// Only iznos and valuta reach the message; uuid, komanda, dodiznos, crid1 and print are
-        /// taken but not used, so every call yields the same request apart from amount and
-        /// currency.
+        /// Only iznos, valuta and komanda reach the message; uuid, dodiznos, crid1 and print are
+        /// taken but not used.
         /// </summary>
         public byte[] GenZahtev(int uuid, int komanda, long iznos, long dodiznos, uint valuta, string crid1, int print)
         {
@@ -35,6 +34,8 @@ namespace CardTerm
             sb.Append("/R");//printing enable
             sb.Append("/H");//header enable
             sb.Append("/T");//Transaction Type
+            // The codes the reply header carries: 1 sale "01", 3 void "10", 4 refund "05", 5 "11".
+            sb.Append(komanda switch { 1 => "01", 3 => "10", 4 => "05", 5 => "11", _ => "" });
             sb.Append("/G");//Additional data
             sb.Append(":0:0:0:0");
             sb.Append("/M");//retrieve „Last Transaction“ message from terminal            

@@ -58,9 +58,9 @@ namespace CardTerm.Terminal
                     Console.WriteLine("< " + zahtev);
                     // A cancel with no transaction running has nothing to stop.
                     if (zahtev.StartsWith("23")) continue;
-                    // Mellon's text has no header and is a sale.
+                    // Mellon's text has no header; its transaction code follows "/T".
                     bool mellon = zahtev.StartsWith("*");
-                    string glava = "10" + (mellon ? "01000000" + "01" : zahtev.Substring(2, 10));
+                    string glava = "10" + (mellon ? "01000000" + zahtev.Split("/T")[1].Substring(0, 2) : zahtev.Substring(2, 10));
                     string iznos = mellon ? zahtev.Split("/F")[1].Split(':')[0] : zahtev.Split(FS)[1];
                     Posalji(s, "20" + glava.Substring(2, 6) + "Ubacite karticu");
                     if (zahtevi.TryTake(out string prekid, pauza) && prekid.StartsWith("23"))

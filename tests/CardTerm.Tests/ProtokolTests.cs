@@ -64,12 +64,14 @@ namespace CardTerm.Tests
             Assert.Equal(Okvir(telo), zahtev);
         }
 
-        [Fact]
-        public void Mellon_GenZahtev_JeTekstBezOkvira()
+        [Theory]
+        [InlineData(1, "01")]
+        [InlineData(4, "05")]
+        public void Mellon_GenZahtev_JeTekstBezOkvira(int komanda, string kod)
         {
-            byte[] zahtev = new Mellon().GenZahtev(1, 1, 1250, 0, 941, "", 0);
+            byte[] zahtev = new Mellon().GenZahtev(1, komanda, 1250, 0, 941, "", 0);
 
-            Assert.Equal("*ECR0101A/S/F1250:941:2/D/R/H/T/G:0:0:0:0/M", Encoding.ASCII.GetString(zahtev));
+            Assert.Equal("*ECR0101A/S/F1250:941:2/D/R/H/T" + kod + "/G:0:0:0:0/M", Encoding.ASCII.GetString(zahtev));
         }
 
         [Fact]
