@@ -25,8 +25,8 @@ namespace CardTerm
         private Task _listenTask;
         private List<byte> receiveBuffer = new List<byte>();
         /// <summary>
-        /// Counts consecutive NAKs and bad checksums; it is shared by both, and reset only when a
-        /// good frame arrives.
+        /// Counts consecutive NAKs and bad checksums; it is shared by both, and reset when a good
+        /// frame arrives or a new request is sent.
         /// </summary>
         private int acktry = 0;
         /// <summary>
@@ -50,6 +50,11 @@ namespace CardTerm
                     this.LogFile = LogFile;
                     Log = true;
                 }
+                // A connection left open by an earlier request is closed first; its unread bytes
+                // and its NAK count do not carry over.
+                Disconnect();
+                receiveBuffer.Clear();
+                acktry = 0;
                 _client = new TcpClient();
                 _client.Connect(ipadress, port);
                 _stream = _client.GetStream();

@@ -41,6 +41,8 @@ namespace CardTerm
                     this.LogFile = LogFile;
                     Log = true;
                 }
+                // Each request counts its NAKs and bad LRCs anew.
+                acktry = 0;
                 Parity pr = Parity.None;
                 StopBits sp = StopBits.One;
                 int dataBits = 8;
@@ -75,16 +77,19 @@ namespace CardTerm
                             sp = StopBits.One5; break;
                     }
                 }
-                // port is the COM number, so 3 opens "COM3"; ipadress is not used.
+                // port is the COM number, so 3 opens "COM3"; ipadress is not used. A port left
+                // open by an earlier request is released first.
+                serialPort?.Dispose();
                 serialPort = new SerialPortStream("COM" + port.ToString().Trim(), speed, dataBits, pr, sp);
 
                 // The handler is attached before Open so no early reply is missed.
                 serialPort.DataReceived += SerialPort_DataReceived;
                 serialPort.Open();
-                // Stale bytes are cleared before the request goes out, so old data does not mix
-                // with the new reply.
+                // Stale bytes, in the port and in the receive buffer, are cleared before the request
+                // goes out, so old data does not mix with the new reply.
                 serialPort.DiscardInBuffer();
                 serialPort.DiscardOutBuffer();
+                lock (_rxLock) _rxBuffer.Clear();
                 if (Log) File.AppendAllText(LogFile, $"{DateTime.Now:O} > TX: {System.Text.Encoding.ASCII.GetString(request, 0, request.Length)}\n");
                 serialPort.Write(request, 0, request.Length);
             }

@@ -98,6 +98,28 @@ namespace CardTerm.Tests
                 comm.CancelTransaction(cancel);
                 Assert.Equal(cancel, Procitaj(peer, cancel.Length));
 
+                // A second request on the same instance releases the earlier connection or port and
+                // counts NAKs anew, so one NAK after the three bad LRCs is no refusal.
+                if (vrsta == "tcp")
+                {
+                    comm.Send2Pos(zahtev, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, 0, "", log);
+                    using (var stari = peer)
+                    {
+                        peer = listener.AcceptTcpClient().GetStream();
+                        var kraj = Task.Run(() => stari.Read(new byte[1]));
+                        Assert.True(kraj.Wait(5000) && kraj.Result == 0, "stara veza nije zatvorena");
+                    }
+                }
+                else
+                {
+                    comm.Send2Pos(zahtev, "", 41, 9600, "8,n,1", log);
+                    string pts = new FileInfo("COM41").LinkTarget;
+                    Assert.Single(Directory.GetFiles("/proc/self/fd"), f => new FileInfo(f).LinkTarget == pts);
+                }
+                Assert.Equal(zahtev, Procitaj(peer, zahtev.Length));
+                peer.Write([0x15, 0x06]);
+                Assert.Equal("01", Sledeca().ErrNumber);
+
                 if (vrsta == "tcp")
                 {
                     peer.Close();
