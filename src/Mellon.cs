@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 
 namespace CardTerm
@@ -42,14 +41,7 @@ namespace CardTerm
             string ecrMessage = sb.ToString();
             // Encoded as ASCII, so any non-ASCII character in the fields would become '?'.
             byte[] encodedMessage = Encoding.ASCII.GetBytes(ecrMessage);
-            // The stream only copies the bytes; unlike the other protocols, no STX prefix or LRC
-            // byte is added here.
-            using (var stream = new MemoryStream())
-            {
-                stream.Write(encodedMessage, 0, encodedMessage.Length);
-                encodedMessage = stream.ToArray();
-            }
-
+            // Unlike the other protocols, no STX prefix or LRC byte is added.
             return encodedMessage;
         }
         public Odgovor GenOdgovor(string response, string title1, string title2, string title3, string title4)

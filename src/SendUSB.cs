@@ -178,8 +178,6 @@ namespace CardTerm
             {
                 calcLRC ^= frame[i];
             }
-            // encodedMessage is not used later in this method.
-            byte[] encodedMessage = frame.Take(frame.Length - 1).ToArray();
             string hex = BitConverter.ToString(frame);
             string data = System.Text.Encoding.ASCII.GetString(frame, 1, frame.Length - 3); // skip STX, ETX, LRC
 
