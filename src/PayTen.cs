@@ -128,7 +128,7 @@ namespace CardTerm
                         // Field 23 holds TLV data; 9F27 is mapped to AAC/TC/ARQC for display, with
                         // unknown values left blank.
                         var tlv = JsonSlip.ParseTlv(responseParts[23]);
-                        var aid = tlv.TryGetValue("9F26", out var a) ? a : "";
+                        var cryptogram = tlv.TryGetValue("9F26", out var a) ? a : "";
                         var arqc = tlv.TryGetValue("9F27", out var q) ? q : "";
                         var arqctxt = "";
                         switch (arqc)
@@ -147,7 +147,7 @@ namespace CardTerm
                         }
                         // Slip building errors are swallowed so that the result and status still
                         // get back to the caller.
-                        odg.Receipt = JsonSlip.GenerateSlip(title1, title2, title3, title4, responseParts[11], responseParts[12], odg.Amount / 100m, txtype, tlv.TryGetValue("84", out var A) ? A : "", responseParts[13], "************" + responseParts[6].Substring(responseParts[6].Length - 4), responseParts[0].Substring(20, 4), odg.Crn, responseParts[34], responseParts[28], responseParts[10], responseParts[29], tlv.TryGetValue("9F12", out var T1) ? JsonSlip.HexToAscii(T1) : "", arqctxt + "(" + arqc + ")" + aid, tlv.TryGetValue("95", out var tvr) ? tvr : "", tlv.TryGetValue("9F34", out var cvm) ? cvm : "", responseParts[7], responseParts[24] == "1" ? "Potpis nije neophodan" : "", responseParts[20]);
+                        odg.Receipt = JsonSlip.GenerateSlip(title1, title2, title3, title4, responseParts[11], responseParts[12], odg.Amount / 100m, txtype, tlv.TryGetValue("84", out var A) ? A : "", responseParts[13], "************" + responseParts[6].Substring(responseParts[6].Length - 4), responseParts[0].Substring(20, 4), odg.Crn, responseParts[34], responseParts[28], responseParts[10], responseParts[29], tlv.TryGetValue("9F12", out var T1) ? JsonSlip.HexToAscii(T1) : "", arqctxt + "(" + arqc + ")" + cryptogram, tlv.TryGetValue("95", out var tvr) ? tvr : "", tlv.TryGetValue("9F34", out var cvm) ? cvm : "", responseParts[7], responseParts[24] == "1" ? "Potpis nije neophodan" : "", responseParts[20]);
                     }
                     catch (Exception)
                     {
